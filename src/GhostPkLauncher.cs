@@ -12,9 +12,10 @@ using System.Collections.Generic;
 internal static class GhostPkLauncher
 {
     private const string LauncherVersion = "2026-08-03.3";
-    private const string DownloadBaseUrl = "https://game-host.example/downloads/";
-    private const string RuntimeBaseUrl = "https://game-host.example/runtime/";
-    private const string CacheManifestUrl = "https://game-host.example/cache/cache-manifest.json";
+    private static readonly string ServerBaseUrl = Environment.GetEnvironmentVariable("GHOSTPK_SERVER") ?? "https://game-host.example/";
+    private static readonly string DownloadBaseUrl = ServerBaseUrl + "downloads/";
+    private static readonly string RuntimeBaseUrl = ServerBaseUrl + "runtime/";
+    private static readonly string CacheManifestUrl = ServerBaseUrl + "cache/cache-manifest.json";
     private const string JarName = "GhostPk.jar";
     private const string JarShaName = "GhostPk.jar.sha256";
     private const string RuntimeZipName = "windows-x64-java17.zip";
