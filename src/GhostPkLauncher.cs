@@ -79,6 +79,8 @@ internal static class GhostPkLauncher
             {
                 Log("Client is still running after startup check.");
             }
+
+            process.WaitForExit();
         }
         catch (Exception ex)
         {
@@ -321,6 +323,7 @@ internal static class GhostPkLauncher
                     return javaw;
                 }
 
+                Directory.Delete(runtimeDir, true);
                 throw new InvalidOperationException("A previous Java runtime install is incomplete. Restart GhostPk and try again.");
             }
 
