@@ -130,15 +130,15 @@ internal static class GhostPkLauncher
             throw new InvalidOperationException("Java process did not start.");
         }
 
-        process.OutputDataReceived += new DataReceivedEventHandler(delegate(object sender, DataReceivedEventArgs eventArgs)
+        process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs eventArgs)
         {
             AppendLine(clientOutLog, eventArgs.Data);
-        });
+        };
 
-        process.ErrorDataReceived += new DataReceivedEventHandler(delegate(object sender, DataReceivedEventArgs eventArgs)
+        process.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs eventArgs)
         {
             AppendLine(clientErrLog, eventArgs.Data);
-        });
+        };
 
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
