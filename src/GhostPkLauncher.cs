@@ -177,9 +177,8 @@ internal static class GhostPkLauncher
             }
 
             string[] files = Directory.GetFiles(directory, "main_file_cache.*");
-            for (int i = 0; i < files.Length; i++)
+            foreach (string file in files)
             {
-                string file = files[i];
                 DeleteFileIfExists(file);
             }
         }
@@ -439,9 +438,8 @@ internal static class GhostPkLauncher
         try
         {
             string[] matches = Directory.GetFiles(root, "javaw.exe", SearchOption.AllDirectories);
-            for (int i = 0; i < matches.Length; i++)
+            foreach (string match in matches)
             {
-                string match = matches[i];
                 if (match.EndsWith(Path.Combine("bin", "javaw.exe"), StringComparison.OrdinalIgnoreCase))
                 {
                     return match;
@@ -577,9 +575,8 @@ internal static class GhostPkLauncher
     private static string FindJavaw()
     {
         string[] candidates = JavaCandidates();
-        for (int i = 0; i < candidates.Length; i++)
+        foreach (string candidate in candidates)
         {
-            string candidate = candidates[i];
             if (File.Exists(candidate) && IsJava17OrNewer(candidate))
             {
                 return candidate;
@@ -596,9 +593,8 @@ internal static class GhostPkLauncher
             Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
         string[] candidates = JavaCandidates();
-        for (int i = 0; i < candidates.Length; i++)
+        foreach (string candidate in candidates)
         {
-            string candidate = candidates[i];
             try
             {
                 string fullCandidate = Path.GetFullPath(candidate);
@@ -652,9 +648,8 @@ internal static class GhostPkLauncher
 
         string path = Environment.GetEnvironmentVariable("PATH") ?? "";
         string[] parts = path.Split(Path.PathSeparator);
-        for (int i = 0; i < parts.Length; i++)
+        foreach (string part in parts)
         {
-            string part = parts[i];
             try
             {
                 AddKnownCandidate(candidates, Path.Combine(part.Trim(), "javaw.exe"));
@@ -685,9 +680,8 @@ internal static class GhostPkLauncher
             }
 
             string[] dirs = Directory.GetDirectories(root);
-            for (int i = 0; i < dirs.Length; i++)
+            foreach (string dir in dirs)
             {
-                string dir = dirs[i];
                 AddKnownCandidate(candidates, Path.Combine(dir, "bin", "javaw.exe"));
             }
         }
@@ -734,9 +728,8 @@ internal static class GhostPkLauncher
 
                 AddJavaHomeCandidate(candidates, key.GetValue("JavaHome") as string);
                 string[] versions = key.GetSubKeyNames();
-                for (int i = 0; i < versions.Length; i++)
+                foreach (string version in versions)
                 {
-                    string version = versions[i];
                     using (RegistryKey versionKey = key.OpenSubKey(version))
                     {
                         if (versionKey != null)
