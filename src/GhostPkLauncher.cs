@@ -453,7 +453,7 @@ internal static class GhostPkLauncher
         return null;
     }
 
-    private static bool NeedsUpdate(string jarPath, string shaLine)
+    private static bool NeedsUpdate(string filePath, string shaLine)
     {
         string expected = ExpectedSha(shaLine);
         if (expected == null)
@@ -461,7 +461,7 @@ internal static class GhostPkLauncher
             return true;
         }
 
-        string actual = Sha256(jarPath);
+        string actual = Sha256(filePath);
         return !string.Equals(actual, expected, StringComparison.OrdinalIgnoreCase);
     }
 
